@@ -74,10 +74,9 @@ namespace CALMEFEN.FLEX.Telegrams
         public byte UserId => Bytes[10];
 
         /// <summary>
-        /// The multiplier is parsed with the current culture, while the firmware version uses the
-        /// invariant culture.
+        /// The multiplier is parsed with the invariant culture, like the firmware version.
         /// </summary>
-        public decimal BatteryVoltage => Bytes[11] * decimal.Parse(Configuration["Tester:BatteryVoltageMultiplier"]!);
+        public decimal BatteryVoltage => Bytes[11] * decimal.Parse(Configuration["Tester:BatteryVoltageMultiplier"]!, CultureInfo.InvariantCulture);
 
         /// <summary>
         /// Bit index 7 is mask 0x80.
@@ -191,7 +190,7 @@ namespace CALMEFEN.FLEX.Telegrams
 
 
         [Ignore]
-        public bool BatteryVoltageIsValid => BatteryVoltage >= decimal.Parse(Configuration["Tester:MinimumBatteryVoltage"]!);
+        public bool BatteryVoltageIsValid => BatteryVoltage >= decimal.Parse(Configuration["Tester:MinimumBatteryVoltage"]!, CultureInfo.InvariantCulture);
 
         [Ignore]
         public bool UserIdIsValid => UserId >= int.Parse(Configuration["Tester:MinimumUserId"]!) && 

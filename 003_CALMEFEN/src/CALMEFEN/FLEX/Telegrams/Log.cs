@@ -36,7 +36,7 @@ public class Log
     /// </summary>
     public DateTime? Timestamp => TagStatus.GetTimestamp(bytes[16..23]);
     /// <summary>
-    /// The range ..15 takes bytes 0 to 14, so 15 bytes, not the 16-character padded username.
+    /// The range ..16 takes bytes 0 to 15, the 16-character padded username.
     /// </summary>
-    public string Username => Telegram.ConvertToString(bytes[..15]);
+    public string Username => Telegram.ConvertToString(bytes[..16]);
 }

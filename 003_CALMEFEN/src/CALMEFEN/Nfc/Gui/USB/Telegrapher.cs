@@ -6,6 +6,7 @@ using System.Text;
 using Microsoft.Extensions.Configuration;
 using CALMEFEN.FLEX.Telegrams;
 using CALMEFEN.FLEX.USB;
+using U01_Security_Infrastructure_Communication_Control.Types;
 
 /// <summary>
 /// Owns one serial port and the device session. Outgoing telegrams carry the padded username and
@@ -455,12 +456,12 @@ public class Telegrapher : IDisposable
     }
 
     /// <summary>
-    /// The scan stops StartOfFrame.Length short of the end, so a start-of-frame sequence in the
-    /// trailing bytes is not detected.
+    /// The scan runs up to the last position where a whole start of frame fits, so one in the
+    /// trailing bytes is detected too.
     /// </summary>
     private static void CheckForSecondStartOfFrame(int index, int length, byte[] bytes)
     {
-        for (int otherIndex = index + Telegram.StartOfFrame.Length; otherIndex < length - Telegram.StartOfFrame.Length; otherIndex++)
+        for (int otherIndex = index + Telegram.StartOfFrame.Length; otherIndex <= length - Telegram.StartOfFrame.Length; otherIndex++)
         {
             if (Telegram.IsStartOfFrame(otherIndex, bytes))
             {
