@@ -2,6 +2,7 @@ using System.Security.Cryptography;
 using CalmeFen.Nfc;
 using CalmeFen.Nfc.Gui;
 using CalmeFen.Nfc.Gui.USB;
+using U01_Security_Infrastructure_Communication_Control.Types;
 
 namespace CALMEFEN.FLEX;
 

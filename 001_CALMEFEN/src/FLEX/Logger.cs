@@ -74,9 +74,8 @@ public class Logger : CALMEFEN.FLEX.Telegrams.ILogger
 
     public void Log(string line)
     {
-        // Unlike the other log methods, this assumes a running application and reads
-        // Application.Current without a null check.
-        Application.Current.Dispatcher.BeginInvoke(new Action(() =>
+        // As in the other log methods, with no running application nothing is logged.
+        Application.Current?.Dispatcher.BeginInvoke(new Action(() =>
         {
             lock (ConsoleWindowLock)
             {

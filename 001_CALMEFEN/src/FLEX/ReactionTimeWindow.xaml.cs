@@ -11,8 +11,8 @@ public partial class ReactionTimeWindow : INotifyPropertyChanged
     private readonly IList<FieldValue> FieldValues;
     
     /// <summary>
-    /// Set only in the constructor and never raise PropertyChanged, so the view shows whatever they
-    /// hold after it runs.
+    /// Set only in the constructor and never raise PropertyChanged, so they are set before the
+    /// bindings read them.
     /// </summary>
     public string? Monitor1PerformanceLevelC { get; init; }
     public string? Monitor1PerformanceLevelD { get; init; }
@@ -21,8 +21,6 @@ public partial class ReactionTimeWindow : INotifyPropertyChanged
     public ReactionTimeWindow(IList<FieldValue> fieldValues)
     {
         Title = "Reaction Time Calculation";
-        InitializeComponent();
-        DataContext = this;
 
         FieldValues = fieldValues;
 
@@ -50,9 +48,12 @@ public partial class ReactionTimeWindow : INotifyPropertyChanged
         );
 
         // A null result from the calculation is shown as "Not Available", not as an empty cell.
-        Monitor1PerformanceLevelC = reactionTimes.Monitor1C != null ? $"{reactionTimes.Monitor1C} ms" : "Not Available";
-        Monitor1PerformanceLevelD = reactionTimes.Monitor1D != null ? $"{reactionTimes.Monitor1D} ms" : "Not Available";
-        Monitor2PerformanceLevelD = reactionTimes.Monitor2D != null ? $"{reactionTimes.Monitor2D} ms" : "Not Available";
+        Monitor1PerformanceLevelC = reactionTimes.VeryLowFrequencyTimeInMilliseconds != null ? $"{reactionTimes.VeryLowFrequencyTimeInMilliseconds} ms" : "Not Available";
+        Monitor1PerformanceLevelD = reactionTimes.Monitor1TimeInMilliseconds != null ? $"{reactionTimes.Monitor1TimeInMilliseconds} ms" : "Not Available";
+        Monitor2PerformanceLevelD = reactionTimes.Monitor2TimeInMilliseconds != null ? $"{reactionTimes.Monitor2TimeInMilliseconds} ms" : "Not Available";
+
+        InitializeComponent();
+        DataContext = this;
     }
 
     // Method for closing the window
