@@ -61,4 +61,14 @@ public class AuthenticationTests
 
         Assert.Equal("The signature is not valid.", exception.Message);
     }
+
+    [Fact]
+    public void SignedConfigurationVerifiesOnlyForTheSameText()
+    {
+        var text = "Byte Index,Content\r\n4,Speed\r\n";
+        var signature = SigningService.Sign(HashingService.Hash(text), Keys.PrivateKey);
+
+        Assert.True(SigningService.Verify(signature, HashingService.Hash(text), Keys.PublicKey));
+        Assert.False(SigningService.Verify(signature, HashingService.Hash(text.Replace("4", "5")), Keys.PublicKey));
+    }
 }
