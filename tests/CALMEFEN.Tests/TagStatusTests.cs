@@ -93,8 +93,8 @@ public class TagStatusTests
         var time = new DateTime(2024, 3, 15, 13, 45, 59, DateTimeKind.Utc);
         var bytes = new Clock(time).GetClockBytes();
 
-        // Friday is 1 << 5 = 32, packed like the other fields.
-        Assert.Equal(new byte[] { 0x59, 0x45, 0x13, 0x32, 0x15, 0x03, 0x24 }, bytes);
+        // Friday is the single bit 1 << 5 = 0x20, not packed like the other fields.
+        Assert.Equal(new byte[] { 0x59, 0x45, 0x13, 0x20, 0x15, 0x03, 0x24 }, bytes);
         Assert.Equal(time, new Clock(bytes).DateTime);
     }
 }

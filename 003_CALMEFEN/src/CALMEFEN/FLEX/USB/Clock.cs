@@ -48,8 +48,9 @@ public class Clock
 
     public byte[] GetClockBytes()
     {
-        // Field order is second, minute, hour, weekday, day, month, two-digit year. The byte-array
-        // constructor reads the same positions, skips the weekday and adds 2000 to the year.
+        // Field order is second, minute, hour, weekday, day, month, two-digit year. Every field but
+        // the weekday, which stays a single set bit, is packed decimal. The byte-array constructor
+        // reads the same positions, skips the weekday and adds 2000 to the year.
         return new[]
         {
             DateTime.Second,
@@ -59,7 +60,7 @@ public class Clock
             DateTime.Day,
             DateTime.Month,
             GetLastTwoDigitsOfYear(DateTime.Year),
-        }.Select(x => ConvertByteToClockByte((byte)x)).ToArray();
+        }.Select((x, index) => index == 3 ? (byte)x : ConvertByteToClockByte((byte)x)).ToArray();
     }
 
     /// <summary>
