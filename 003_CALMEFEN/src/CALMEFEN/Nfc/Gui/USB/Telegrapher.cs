@@ -1,5 +1,6 @@
 namespace CalmeFen.Nfc.Gui.USB;
 
+using System.Collections.Concurrent;
 using System.IO.Ports;
 using System.Reactive.Subjects;
 using System.Text;
@@ -19,7 +20,7 @@ public class Telegrapher : IDisposable
     private readonly string Username;
     private readonly SerialPort SerialPort;
     private readonly List<byte> TelegramFragment = new();
-    private readonly Queue<Telegram> TelegramQueue = new();
+    private readonly ConcurrentQueue<Telegram> TelegramQueue = new();
     private readonly ILogger Logger;
     private readonly IConfiguration? Configuration;
     private readonly bool ShouldAcceptTagStatusTelegrams;
