@@ -128,9 +128,10 @@ namespace CALMEFEN.FLEX.Telegrams
         public byte Vector3 => Bytes[18];
 
         /// <summary>
-        /// Minor byte 5 and minor byte 50 both print as 1.50 with the F2 format.
+        /// The minor byte gives two decimal places, so minor byte 5 gives 1.05 and minor byte 50
+        /// gives 1.50.
         /// </summary>
-        public decimal TagFirmwareVersion => decimal.Parse($"{Bytes[19]}.{Bytes[20]}", CultureInfo.InvariantCulture);
+        public decimal TagFirmwareVersion => decimal.Parse($"{Bytes[19]}.{Bytes[20]:D2}", CultureInfo.InvariantCulture);
 
         public byte? PartnerUserId
         {
