@@ -126,11 +126,13 @@ namespace CalmeFen.Nfc.Gui
 
         /// <summary>
         /// PasswordBox.Password is not a dependency property and cannot be bound. These handlers
-        /// copy it into the properties that feed CanGenerate.
+        /// copy it into the properties that feed CanGenerate. A password typed in is plain text, so
+        /// it is no longer flagged as a loaded hash.
         /// </summary>
         private void OnDesktopPasswordChanged(object sender, RoutedEventArgs e)
         {
             DesktopPassword = (sender as PasswordBox)!.Password;
+            IsDesktopPasswordHashed = false;
         }
 
         private void OnPrivateKeyChanged(object sender, RoutedEventArgs e)
@@ -143,17 +145,25 @@ namespace CalmeFen.Nfc.Gui
             var path = MainWindow.SelectFile(false, App.Name + " User Registration File (*.json)|*.json");
             if (path is null) return;
             var json         = File.ReadAllText(path);
-            var registration = JsonSerializer.Deserialize<Registration>(json, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
-            // Both a user name and a password hash are required. Otherwise no field is changed.
-            if (string.IsNullOrWhiteSpace(registration!.UserName) || string.IsNullOrWhiteSpace(registration.DesktopPasswordHash))
+            Registration? registration = null;
+            try
+            {
+                registration = JsonSerializer.Deserialize<Registration>(json, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
+            }
+            catch (JsonException)
+            {
+            }
+            // Both a user name and a password hash are required. Otherwise, as for a file that is
+            // not such JSON or holds null, no field is changed.
+            if (string.IsNullOrWhiteSpace(registration?.UserName) || string.IsNullOrWhiteSpace(registration.DesktopPasswordHash))
             {
                 MessageBox.Show("The registration file is not valid.", "Invalid Registration File", MessageBoxButton.OK, MessageBoxImage.Error);
                 return;
             }
 
             UserName                    = registration.UserName;
-            // Setting Password raises PasswordChanged, which updates DesktopPassword. The value is
-            // then flagged as already hashed for Generate.
+            // Setting Password raises PasswordChanged, which updates DesktopPassword and clears the
+            // flag. The value is then flagged as already hashed for Generate.
             DesktopPasswordBox.Password = registration.DesktopPasswordHash;
             IsDesktopPasswordHashed     = true;
         }
