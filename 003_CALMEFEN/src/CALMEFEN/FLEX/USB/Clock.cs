@@ -25,10 +25,10 @@ public class Clock
     /// </summary>
     internal static int ConvertClockByteToByte(byte @byte)
     {
-        int crownNumber = (@byte >> 4) & 0x0F;
-        int oneNumber = @byte & 0x0F;
+        int tens = (@byte >> 4) & 0x0F;
+        int units = @byte & 0x0F;
 
-        return crownNumber * 10 + oneNumber;
+        return tens * 10 + units;
     }
 
     /// <summary>
@@ -40,10 +40,10 @@ public class Clock
         if (number > 99)
             throw new ArgumentException(nameof(number));
 
-        int crownNumber = number / 10;
-        int oneNumber = number % 10;
+        int tens = number / 10;
+        int units = number % 10;
 
-        return (byte)((crownNumber << 4) | oneNumber);
+        return (byte)((tens << 4) | units);
     }
 
     public byte[] GetClockBytes()
