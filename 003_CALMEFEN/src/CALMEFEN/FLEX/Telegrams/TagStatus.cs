@@ -251,7 +251,7 @@ namespace CALMEFEN.FLEX.Telegrams
             return new DateTime(year, month, day, hour, minute, second, DateTimeKind.Utc);
         }
 
-        static string GetValidString(bool tagIdValid) => $" ({(tagIdValid ? "Valid" : "Invalid")})";
+        static string GetValidString(bool isValid) => $" ({(isValid ? "Valid" : "Invalid")})";
 
         static bool IsBitSet(byte bitIndex, int number)
         {
