@@ -362,7 +362,7 @@ public class Telegrapher : IDisposable
         {
             await ReadFromDevice(timeout, isLog);
         }
-        catch (Exception? ex)
+        catch (Exception ex)
         {
             Logger.LogError(ex);
             Logger.LogFatal("There was an error receiving messages from the device.\r\n\r\n" + ex.Message + "\r\n\r\n" + ex.StackTrace, "Error");
@@ -426,9 +426,9 @@ public class Telegrapher : IDisposable
 
                     // TagStatus telegrams are logged but never queued, since no Read waits for
                     // them.
-                    if (telegram?.Type != TelegramTypes.TagStatus)
+                    if (telegram.Type != TelegramTypes.TagStatus)
                     {
-                        TelegramQueue.Enqueue(telegram!);
+                        TelegramQueue.Enqueue(telegram);
                     }
 
                     // skip the rest of the bytes in the current telegram
@@ -441,8 +441,8 @@ public class Telegrapher : IDisposable
             // line, with LF ending a line and CR ignored.
             var character = Encoding.ASCII.GetChars(new byte[] { @byte }).Single();
 
-            var newLine = (char)10;
-            var carriageReturn = (char)13;
+            var newLine = '\n';
+            var carriageReturn = '\r';
 
             if (character == newLine)
             {
@@ -595,10 +595,10 @@ public class Telegrapher : IDisposable
 
             return clock.DateTime;
         }
-        catch (Exception? ex)
+        catch (Exception ex)
         {
             Logger.LogError("The time could not be retrieved.");
-            Logger.LogError(ex!.ToString());
+            Logger.LogError(ex.ToString());
 
             return null;
         }
