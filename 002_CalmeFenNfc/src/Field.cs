@@ -196,7 +196,7 @@ namespace CalmeFen.Nfc
         /// This is the bit count rounded up to whole bytes. For example, a maximum of 300 needs 9
         /// bits, which gives 2 bytes.
         /// </summary>
-        public int BytesRequiredToRepresentNumber => (int)Math.Ceiling(decimal.Divide((decimal)BitsRequiredToRepresentNumber, 8));
+        public int BytesRequiredToRepresentNumber => (int)Math.Ceiling(decimal.Divide(BitsRequiredToRepresentNumber, 8));
         /// <summary>
         /// This is the length of the binary form of Maximum. A maximum of 0 still gives 1 bit.
         /// </summary>
