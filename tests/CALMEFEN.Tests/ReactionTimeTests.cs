@@ -49,6 +49,6 @@ public class ReactionTimeTests
     {
         Assert.Throws<InvalidOperationException>(() =>
             ReactionTime.MonitorTimesInMilliseconds(VlfOption.Main1, null, Multiplier, Timeframe, Multiplier));
-        Assert.Null(ReactionTime.MonitorTimesInMilliseconds(VlfOption.Main2, null, null, Timeframe, Multiplier).MonitorTimeInMilliseconds);
+        Assert.Null(ReactionTime.MonitorTimesInMilliseconds(VlfOption.Main2, null, null, Timeframe, Multiplier).Monitor1TimeInMilliseconds);
     }
 }

@@ -19,36 +19,36 @@ public static class ReactionTime
         MonitorBasicTimeframe monitor2BasicTimeframe,
         MonitorTimeframeMultiplier monitor2TimeframeMultiplier)
     {
-        int VeryLowFrequencyTimeInMilliseconds = ReactionTime.VeryLowFrequencyTimeInMilliseconds(vlfTransmissionTiming, vlfOption);
-        int UltraHighFrequencyTimeInMilliseconds = ReactionTime.UltraHighFrequencyTimeInMilliseconds(monitor);
-        (decimal? monitor1TimeInMilliseconds, decimal? monitor2TimeInMilliseconds) = ReactionTime.MonitorTimesInMilliseconds(vlfOption, monitor1BasicTimeframe, monitor1TimeframeMultiplier, monitor2BasicTimeframe, monitor2TimeframeMultiplier);
+        int veryLowFrequencyTimeInMilliseconds = VeryLowFrequencyTimeInMilliseconds(vlfTransmissionTiming, vlfOption);
+        int ultraHighFrequencyTimeInMilliseconds = UltraHighFrequencyTimeInMilliseconds(monitor);
+        (decimal? monitor1TimeInMilliseconds, decimal? monitor2TimeInMilliseconds) = MonitorTimesInMilliseconds(vlfOption, monitor1BasicTimeframe, monitor1TimeframeMultiplier, monitor2BasicTimeframe, monitor2TimeframeMultiplier);
 
-        (int? VeryLowFrequencyTimeInMilliseconds, decimal? Monitor1TimeInMilliseconds) x = PerformanceLevels(
-            VeryLowFrequencyTimeInMilliseconds,
-            UltraHighFrequencyTimeInMilliseconds,
+        (int? VeryLowFrequencyTimeInMilliseconds, decimal? Monitor1TimeInMilliseconds) monitor1Levels = PerformanceLevels(
+            veryLowFrequencyTimeInMilliseconds,
+            ultraHighFrequencyTimeInMilliseconds,
             monitor1TimeInMilliseconds,
             monitor1BasicTimeframe,
             monitor1TimeframeMultiplier,
             isMonitorModule1Enabled);
 
-        (int? VeryLowFrequencyTimeInMilliseconds, decimal? Monitor2TimeInMilliseconds) y = PerformanceLevels(
-            VeryLowFrequencyTimeInMilliseconds,
-            UltraHighFrequencyTimeInMilliseconds,
+        (int? VeryLowFrequencyTimeInMilliseconds, decimal? Monitor2TimeInMilliseconds) monitor2Levels = PerformanceLevels(
+            veryLowFrequencyTimeInMilliseconds,
+            ultraHighFrequencyTimeInMilliseconds,
             monitor2TimeInMilliseconds,
             monitor2BasicTimeframe,
             monitor2TimeframeMultiplier,
             isMonitorModule2Enabled);
 
-        return (x.VeryLowFrequencyTimeInMilliseconds, x.Monitor1TimeInMilliseconds, y.Monitor2TimeInMilliseconds);
+        return (monitor1Levels.VeryLowFrequencyTimeInMilliseconds, monitor1Levels.Monitor1TimeInMilliseconds, monitor2Levels.Monitor2TimeInMilliseconds);
     }
 
     private static (int? VeryLowFrequencyTimeInMilliseconds, decimal? Monitor1TimeInMilliseconds) PerformanceLevels(
         int vlfTime,
         int uhfTime,
         decimal? monitorTime,
-        MonitorBasicTimeframe monitor1BasicTimeframe,
-        MonitorTimeframeMultiplier monitor1TimeframeMultiplier,
-        bool isMonitorModule1Enabled)
+        MonitorBasicTimeframe monitorBasicTimeframe,
+        MonitorTimeframeMultiplier monitorTimeframeMultiplier,
+        bool isMonitorModuleEnabled)
     {
         if (monitorTime == null)
         {
@@ -57,16 +57,16 @@ public static class ReactionTime
 
         // Radio time is the VLF time plus the UHF time plus a fixed 10 ms; for example Coherent
         // Main1 (92) with monitor 0 (UHF 32) gives 134.
-        var a = vlfTime + uhfTime + 10;
+        var radioTime = vlfTime + uhfTime + 10;
         // The monitor time is the larger of the radio time and the monitor's own time, plus 10 ms,
         // and is given only when both timeframe settings are chosen and the module is enabled.
-        decimal? b = monitor1BasicTimeframe != MonitorBasicTimeframe.NotSelected
-                && monitor1TimeframeMultiplier != MonitorTimeframeMultiplier.NotSelected
-                && isMonitorModule1Enabled
-            ? Math.Max(a, monitorTime.Value) + 10
+        decimal? reactionTime = monitorBasicTimeframe != MonitorBasicTimeframe.NotSelected
+                && monitorTimeframeMultiplier != MonitorTimeframeMultiplier.NotSelected
+                && isMonitorModuleEnabled
+            ? Math.Max(radioTime, monitorTime.Value) + 10
             : null;
 
-        return (VeryLowFrequencyTimeInMilliseconds: a, Monitor1TimeInMilliseconds: b);
+        return (VeryLowFrequencyTimeInMilliseconds: radioTime, Monitor1TimeInMilliseconds: reactionTime);
     }
 
     public static int VeryLowFrequencyTimeInMilliseconds(VlfTransmissionTiming vlfTransmissionTiming, VlfOption vlfOption)
@@ -106,7 +106,7 @@ public static class ReactionTime
     /// </summary>
     public static int UltraHighFrequencyTimeInMilliseconds(int monitor) => 2 * (monitor + 16);
 
-    public static (decimal? MonitorTimeInMilliseconds, decimal? Monitor2TimeInMilliseconds) MonitorTimesInMilliseconds(
+    public static (decimal? Monitor1TimeInMilliseconds, decimal? Monitor2TimeInMilliseconds) MonitorTimesInMilliseconds(
         VlfOption vlfOption,
         MonitorBasicTimeframe? monitor1BasicTimeframe,
         MonitorTimeframeMultiplier? monitor1TimeframeMultiplier,
@@ -116,12 +116,12 @@ public static class ReactionTime
         // Monitor 1 applies to every option containing Main1, and monitor 2 to every option
         // containing Main2.
         var vlfOptions = new[] { VlfOption.Main1, VlfOption.Main1AndAux1A, VlfOption.Main1AndAux1AAndAux1B, VlfOption.Main1AndMain2, VlfOption.Main1AndAux1AAndMain2AndAux2A };
-        decimal? MonitorTimeInMilliseconds = ReactionTime.MonitorTimeInMilliseconds(monitor1BasicTimeframe, monitor1TimeframeMultiplier, vlfOption, vlfOptions);
+        decimal? monitor1TimeInMilliseconds = MonitorTimeInMilliseconds(monitor1BasicTimeframe, monitor1TimeframeMultiplier, vlfOption, vlfOptions);
 
         vlfOptions = [VlfOption.Main2, VlfOption.Main1AndMain2, VlfOption.Main1AndAux1AAndMain2AndAux2A];
-        decimal? Monitor2TimeInMilliseconds = ReactionTime.MonitorTimeInMilliseconds(monitor2BasicTimeframe, monitor2TimeframeMultiplier, vlfOption, vlfOptions);
+        decimal? monitor2TimeInMilliseconds = MonitorTimeInMilliseconds(monitor2BasicTimeframe, monitor2TimeframeMultiplier, vlfOption, vlfOptions);
 
-        return (MonitorTimeInMilliseconds, Monitor2TimeInMilliseconds);
+        return (monitor1TimeInMilliseconds, monitor2TimeInMilliseconds);
     }
 
     private static decimal? MonitorTimeInMilliseconds(
